@@ -1,3 +1,4 @@
+using pvblocks_api;
 using Spectre.Console;
 using Spectre.Console.Cli;
 

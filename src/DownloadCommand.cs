@@ -10,6 +10,7 @@ using pvblocks_api.Model;
 using ServiceStack.Text;
 using Spectre.Console;
 using Spectre.Console.Cli;
+using File = System.IO.File;
 
 namespace DordaLor.PvBlocks.Cli;
 

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 internal class Program
 {
-    private static void Main(string[] args)
+    private static int Main(string[] args)
     {
         // Built as a local function so the config file is loaded, or created with defaults, before
         // any command is resolved.
@@ -30,6 +30,7 @@ internal class Program
         }
 
         var app = new CommandApp(RegisterServices());
+        app.SetDefaultCommand<DefaultCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("pvblocks");
@@ -124,6 +125,6 @@ internal class Program
                 .WithExample(new[] { "cbox", "--port", "COM3", "--status" });
         });
 
-        app.Run(args);
+        return app.Run(args);
     }
 }
