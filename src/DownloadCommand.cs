@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using InfluxDB.Client;
 using InfluxDB.Client.Api.Domain;
 using Microsoft.Extensions.DependencyInjection;
@@ -91,7 +92,16 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 endZuluValid = true;
                 if(!Verify(End))
                 {
-                    return ValidationResult.Error("Begin timestamp should have the format: YYYY-MM-DDThh:mm");
+                    return ValidationResult.Error("End timestamp should have the format: YYYY-MM-DDThh:mm");
+                }
+            }
+            else if (!string.IsNullOrEmpty(Duration))
+            {
+                // A duration stands in for the end date.
+                endZuluValid = true;
+                if (!Regex.IsMatch(Duration, DurationPattern))
+                {
+                    return ValidationResult.Error("Duration should have the format: 1m[onth(s)], 2d[ay(s)], 5h[our(s)]");
                 }
             }
 
@@ -107,7 +117,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 if (beginZuluValid && endZuluValid)
                 {
                     var begin = DateTime.ParseExact(Begin, "yyyyMMdd", CultureInfo.InvariantCulture);
-                    var end = DateTime.ParseExact(End, "yyyyMMdd", CultureInfo.InvariantCulture).AddHours(23).AddMinutes(59).AddSeconds(59);
+                    var end = Stop();
 
                     if (begin >= end)
                     {
@@ -127,6 +137,31 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
             }
 
             return ValidationResult.Success();
+        }
+
+        private const string DurationPattern = "^([0-9]+)(m|months?|d|days?|h|hours?)$";
+
+        /// <summary>
+        /// The end of the range: the last second of the end date, or the last second of the
+        /// duration counted from the begin date, so "--duration 1d" covers the begin date alone.
+        /// </summary>
+        public DateTime Stop()
+        {
+            if (!string.IsNullOrEmpty(End))
+            {
+                return DateTime.ParseExact(End, "yyyyMMdd", CultureInfo.InvariantCulture).AddHours(23).AddMinutes(59).AddSeconds(59);
+            }
+
+            var match = Regex.Match(Duration!, DurationPattern);
+            var count = int.Parse(match.Groups[1].Value);
+            var begin = DateTime.ParseExact(Begin!, "yyyyMMdd", CultureInfo.InvariantCulture);
+            var stop = match.Groups[2].Value[0] switch
+            {
+                'm' => begin.AddMonths(count),
+                'd' => begin.AddDays(count),
+                _ => begin.AddHours(count),
+            };
+            return stop.AddSeconds(-1);
         }
 
         /// <summary>
@@ -222,7 +257,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                     // the same range overwrites the file.
                     filename = Path.Combine(
                         directoryName!,
-                        $"{settings.Begin.Replace(":", string.Empty).Replace("-",string.Empty).Substring(0, 8)}-{settings.End.Replace(":", string.Empty).Replace("-", string.Empty).Substring(0, 8)}-{pvDevice.Name}-PVDEV{pvDevice.Id}.csv");
+                        $"{settings.Begin.Replace(":", string.Empty).Replace("-",string.Empty).Substring(0, 8)}-{settings.Stop():yyyyMMdd}-{pvDevice.Name}-PVDEV{pvDevice.Id}.csv");
                 }
 
                 Console.OutputEncoding = Encoding.UTF8;
@@ -257,8 +292,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                                 try
                                 {
                                     var dtstart = DateTime.ParseExact(settings.Begin, "yyyyMMdd", CultureInfo.InvariantCulture);
-                                    var dtstop = DateTime.ParseExact(settings.End, "yyyyMMdd", CultureInfo.InvariantCulture)
-                                        .AddHours(23).AddMinutes(59).AddSeconds(59);
+                                    var dtstop = settings.Stop();
                                     result = await _pvblocksManager.GetCalibratedMeasurementsCsv(dtstart, dtstop,
                                         false, pvDevice.Id);
                                 }

@@ -31,9 +31,8 @@ public class GetTests
     public void WrongOptionValueIsRefused()
     {
         using var system = new StandIn();
-        // Spectre.Console.Cli prints the error on its own console, not on the test's.
-        Assert.Equal((-1, ""), Cli.Run("get", "-f", "xml", "sensors"));
-        Assert.Equal((-1, ""), Cli.Run("scheduler", "--status", "-v", "loud"));
+        Assert.Equal((-1, "Error: Failed to convert 'xml' to OutputFormat.\n"), Cli.Run("get", "-f", "xml", "sensors"));
+        Assert.Equal((-1, "Error: Failed to convert 'loud' to Verbosity.\n"), Cli.Run("scheduler", "--status", "-v", "loud"));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Spectre.Console;
+using Spectre.Console.Rendering;
 using Spectre.Console.Testing;
 using Xunit;
 
@@ -24,8 +25,11 @@ public sealed class StandIn : IDisposable
     public StandIn(params string[] options)
     {
         var state = Path.Combine(Folder, "state.json");
-        File.WriteAllText(state, File.ReadAllText("sample-state.json").Replace("\"port\": 5000", $"\"port\": {Port}"));
-        _process = Child.Start(_log, "PvBlocksSystem.dll", new[] { "--state", state, "--urls", $"http://{Host}" }.Concat(options).ToArray());
+        // The InfluxDB settings point at this stand-in, and a measurement at midnight today falls
+        // in the window of an automatic download.
+        File.WriteAllText(state, File.ReadAllText("sample-state.json").Replace("\"port\": 5000", $"\"port\": {Port}")
+            .Replace("\"measurements\": [", $"\"measurements\": [ {{ \"pvDeviceId\": 8, \"timestamp\": \"{DateTime.Today:s}\", \"values\": {{ \"isc\": 1.5 }} }},"));
+        _process = Child.Start(_log, Path.Combine(AppContext.BaseDirectory, "PvBlocksSystem.dll"), new[] { "--state", state, "--urls", $"http://{Host}" }.Concat(options).ToArray());
         Child.WaitFor(() => Log.Contains("listening on"));
         Environment.SetEnvironmentVariable("HOME", Folder);
         Cli.Run("config", "--host", Host);
@@ -53,13 +57,13 @@ public sealed class StandIn : IDisposable
     }
 }
 
-/// <summary>Starts a program of the test's output folder and gathers what it prints.</summary>
+/// <summary>Starts a built program and gathers what it prints.</summary>
 public static class Child
 {
     public static Process Start(StringBuilder log, string dll, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        info.ArgumentList.Add(dll);
         args.ToList().ForEach(info.ArgumentList.Add);
         var process = new Process { StartInfo = info };
         DataReceivedEventHandler append = (_, e) => { lock (log) log.AppendLine(e.Data); };
@@ -85,11 +89,15 @@ public static class Child
 /// <summary>Runs the client through its entry point, as a user runs it, on a test console.</summary>
 public static class Cli
 {
+    /// <summary>The client as built in its own folder, for runs in a child process.</summary>
+    public static readonly string Program = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin")), "pvblocks.dll");
+
     public static (int Code, string Output) Run(params string[] args) => Run(new TestConsole(), args);
 
     public static (int Code, string Output) Run(TestConsole console, params string[] args)
     {
-        AnsiConsole.Console = console.Width(250);
+        AnsiConsole.Console = CurrentConsole.Instance;
+        CurrentConsole.Instance.Console = console.Width(250);
         var code = (int)typeof(DordaLor.PvBlocks.Cli.ClientService).Assembly.EntryPoint!.Invoke(null, new object[] { args })!;
         return (code, console.Output);
     }
@@ -101,4 +109,21 @@ public static class Cli
         answers.ToList().ForEach(console.Input.PushTextWithEnter);
         return Run(console, args);
     }
+}
+
+/// <summary>
+/// Spectre.Console.Cli writes its errors to the first AnsiConsole.Console it meets and keeps it:
+/// this one stays and hands everything on to the console of the current run.
+/// </summary>
+public sealed class CurrentConsole : IAnsiConsole
+{
+    public static readonly CurrentConsole Instance = new();
+    public IAnsiConsole Console { get; set; } = new TestConsole();
+    public Profile Profile => Console.Profile;
+    public IAnsiConsoleCursor Cursor => Console.Cursor;
+    public IAnsiConsoleInput Input => Console.Input;
+    public IExclusivityMode ExclusivityMode => Console.ExclusivityMode;
+    public RenderPipeline Pipeline => Console.Pipeline;
+    public void Clear(bool home) => Console.Clear(home);
+    public void Write(IRenderable renderable) => Console.Write(renderable);
 }

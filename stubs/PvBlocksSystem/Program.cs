@@ -2,8 +2,9 @@
 // rebuilt): a small web app on loopback that answers the client's API requests from a state
 // loaded from a JSON file and applies the changes it is asked for in memory. Received firmware is
 // saved beside the state file as firmware-GUID.bin, and every reset and InfluxDB line it receives
-// is printed on its console.
+// is printed on its console; it also answers the InfluxDB v2 write request.
 // Start: PvBlocksSystem --state STATE.json --urls http://127.0.0.1:PORT [--apikey KEY]
+using System.Globalization;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using pvblocks_api.Model;
@@ -59,6 +60,34 @@ app.MapDelete("/api/Sensors/{id:int}", (int id) =>
 
 app.MapGet("/api/PvDevices", () => state.PvDevices);
 app.MapGet("/api/PvDevices/{id:int}", (int id) => Found(state.PvDevices.FirstOrDefault(d => d.Id == id)));
+app.MapGet("/api/PvDevices/meteo", () => state.MeteoDeviceId);
+app.MapGet("/api/Influx", () => state.Influx);
+
+// The device's information, one line for each of its 15 properties, then a header line and the
+// rows from `from` to `to`.
+app.MapGet("/api/Measurements/{id:int}/calibrated", (int id, DateTime from, DateTime to, bool skipDeviceInfo) =>
+{
+    if (state.PvDevices.FirstOrDefault(d => d.Id == id) is not { } device) return Results.NotFound();
+    var measurements = state.Measurements.Where(m => m.PvDeviceId == id).ToList();
+    var columns = measurements.SelectMany(m => m.Values.Keys).Distinct().ToList();
+    var lines = skipDeviceInfo ? new List<string>() : typeof(PvDevice).GetProperties().Select(p => $"# {p.Name}: {p.GetValue(device)}").ToList();
+    lines.Add(string.Join(",", columns.Prepend("timestamp")));
+    lines.AddRange(measurements.Where(m => m.Timestamp >= from && m.Timestamp <= to).Select(m => string.Join(",",
+        columns.Select(c => m.Values.TryGetValue(c, out var v) ? v.ToString(CultureInfo.InvariantCulture) : "").Prepend($"{m.Timestamp:yyyy-MM-dd HH:mm:ss}"))));
+    return Results.Text(string.Join("\n", lines) + "\n", "text/csv");
+});
+
+// The InfluxDB v2 write endpoint: prints each line-protocol record it receives.
+app.MapPost("/api/v2/write", async (HttpRequest request, string org, string bucket) =>
+{
+    if (request.Headers.Authorization != $"Token {state.Influx.Token}") return Results.Unauthorized();
+    var body = await new StreamReader(request.Body).ReadToEndAsync();
+    foreach (var line in body.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+    {
+        Console.WriteLine($"influx {org}/{bucket}: {line}");
+    }
+    return Results.NoContent();
+});
 
 app.MapGet("/api/PvBlocks", () => state.PvBlocks);
 app.MapDelete("/api/PvBlocks/{id:int}", (int id) => state.PvBlocks.RemoveAll(b => b.Id == id) > 0 ? Results.NoContent() : Results.NotFound());
