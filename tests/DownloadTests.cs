@@ -59,7 +59,7 @@ public class DownloadTests
         using var system = new StandIn();
         var file = Path.Combine(system.Folder, $"{DateTime.Today:yyyyMMdd}-Panel A-PVDEV8.csv");
         var log = new StringBuilder();
-        using var client = Child.Start(log, Cli.Program, "download", "-a", "--auto", "-d", system.Folder);
+        using var client = Child.Start(log, "dotnet", Cli.Program, "download", "-a", "--auto", "-d", system.Folder);
         try
         {
             Child.WaitFor(() => log.ToString().Contains("Next download in"));

@@ -29,7 +29,7 @@ public sealed class StandIn : IDisposable
         // in the window of an automatic download.
         File.WriteAllText(state, File.ReadAllText("sample-state.json").Replace("\"port\": 5000", $"\"port\": {Port}")
             .Replace("\"measurements\": [", $"\"measurements\": [ {{ \"pvDeviceId\": 8, \"timestamp\": \"{DateTime.Today:s}\", \"values\": {{ \"isc\": 1.5 }} }},"));
-        _process = Child.Start(_log, Path.Combine(AppContext.BaseDirectory, "PvBlocksSystem.dll"), new[] { "--state", state, "--urls", $"http://{Host}" }.Concat(options).ToArray());
+        _process = Child.Start(_log, "dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "PvBlocksSystem.dll"), "--state", state, "--urls", $"http://{Host}" }.Concat(options).ToArray());
         Child.WaitFor(() => Log.Contains("listening on"));
         Environment.SetEnvironmentVariable("HOME", Folder);
         Cli.Run("config", "--host", Host);
@@ -60,10 +60,9 @@ public sealed class StandIn : IDisposable
 /// <summary>Starts a built program and gathers what it prints.</summary>
 public static class Child
 {
-    public static Process Start(StringBuilder log, string dll, params string[] args)
+    public static Process Start(StringBuilder log, string program, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        info.ArgumentList.Add(dll);
+        var info = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         args.ToList().ForEach(info.ArgumentList.Add);
         var process = new Process { StartInfo = info };
         DataReceivedEventHandler append = (_, e) => { lock (log) log.AppendLine(e.Data); };
@@ -74,6 +73,10 @@ public static class Child
         process.BeginErrorReadLine();
         return process;
     }
+
+    /// <summary>A program as built in its own project folder beside tests/.</summary>
+    public static string Built(string folder, string dll) =>
+        Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine(folder, "bin")), dll);
 
     public static void WaitFor(Func<bool> condition, int seconds = 20)
     {
@@ -86,11 +89,47 @@ public static class Child
     }
 }
 
+/// <summary>
+/// A socat pty pair in a new folder; given the CBox stand-in's firmware, serial and product, the
+/// stand-in runs on the far end and saves what it is flashed with to Image.
+/// </summary>
+public sealed class PtyPair : IDisposable
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("cbox-").FullName;
+    public string Port => Path.Combine(Folder, "A");
+    public string Image => Path.Combine(Folder, "image.bin");
+    private readonly StringBuilder _log = new();
+    private readonly List<Process> _processes = new();
+
+    public PtyPair(params string[] registers)
+    {
+        var far = Path.Combine(Folder, "B");
+        _processes.Add(Child.Start(_log, "socat", $"pty,raw,echo=0,link={Port}", $"pty,raw,echo=0,link={far}"));
+        Child.WaitFor(() => File.Exists(Port) && File.Exists(far));
+        if (registers.Length > 0)
+        {
+            _processes.Add(Child.Start(_log, "dotnet", new[] { Child.Built(Path.Combine("stubs", "CBoxDevice"), "CBoxDevice.dll"), far }.Concat(registers).Append(Image).ToArray()));
+            Child.WaitFor(() => Log.Contains("cbox on"));
+        }
+    }
+
+    public string Log
+    {
+        get { lock (_log) return _log.ToString(); }
+    }
+
+    public void Dispose()
+    {
+        _processes.ForEach(p => p.Kill(true));
+        Directory.Delete(Folder, true);
+    }
+}
+
 /// <summary>Runs the client through its entry point, as a user runs it, on a test console.</summary>
 public static class Cli
 {
     /// <summary>The client as built in its own folder, for runs in a child process.</summary>
-    public static readonly string Program = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin")), "pvblocks.dll");
+    public static readonly string Program = Child.Built("src", "pvblocks.dll");
 
     public static (int Code, string Output) Run(params string[] args) => Run(new TestConsole(), args);
 
