@@ -69,9 +69,9 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
         public bool InfluxDb { get; set; }
 
         /// <summary>
-        /// Both dates must parse as yyyyMMdd. Outside auto mode both are required, and end is taken
-        /// as 23:59:59 of its day. For example, 20240101 to 20240101 passes because the range
-        /// covers one full day.
+        /// Both dates must parse as yyyyMMdd. Outside auto mode both are required, or a begin date and
+        /// a duration, and end is taken as 23:59:59 of its day. For example, 20240101 to 20240101
+        /// passes because the range covers one full day.
         /// </summary>
         public override ValidationResult Validate()
         {
