@@ -32,6 +32,7 @@ public class CBoxTests
         var (code, output) = Cli.Answer(new[] { "y" }, "cbox", "--port", pair.Port, "--update", file);
         Assert.Equal(0, code);
         Assert.Contains("Done", output);
+        Child.WaitFor(() => pair.Log.Contains("go 0x08000000"));
         Assert.Contains(entry + "bootloader\nerase\nwrite 0x08000000 256\nwrite 0x08000100 256\nwrite 0x08000200 188\ngo 0x08000000", pair.Log);
         Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(pair.Image));
     }

@@ -4,7 +4,7 @@
 // bootloader (10/16 for the external 9002, else 63/64 above firmware 2.31 and 50/51 up to it,
 // each pair written 2 then 1) switch it to the STM32 USART bootloader protocol (AN3155): sync,
 // global erase, write memory and go. On go it saves the flashed image to IMAGE, when anything was
-// written, and answers Modbus again. It prints each step on its console.
+// written, and answers Modbus again. It prints each step on its console, go after the save.
 // Start: CBoxDevice PORT FIRMWARE SERIAL PRODUCT IMAGE
 using System.IO.Ports;
 using FluentModbus;
@@ -133,11 +133,11 @@ void ServeBootloader()
                 {
                     continue;
                 }
-                Console.WriteLine($"go 0x{start:X8}");
                 if (end > 0)
                 {
                     File.WriteAllBytes(args[4], flash[..end]);
                 }
+                Console.WriteLine($"go 0x{start:X8}");
                 return;
             default:
                 port.Write(new[] { Nack }, 0, 1);
