@@ -14,19 +14,20 @@ public enum ModbusEndianness
 
 public class ModbusRtuClient
 {
+    /// <summary>Milliseconds to wait for an answer before a TimeoutException.</summary>
+    private const int Timeout = 1000;
+
     private SerialPort? _port;
     private ModbusEndianness _endianness;
 
     public int BaudRate { get; set; } = 9600;
     public Parity Parity { get; set; } = Parity.Even;
     public StopBits StopBits { get; set; } = StopBits.One;
-    /// <summary>Milliseconds to wait for an answer before a TimeoutException.</summary>
-    public int ReadTimeout { get; set; } = 1000;
 
     public void Connect(string port, ModbusEndianness endianness)
     {
         _endianness = endianness;
-        _port = new SerialPort(port, BaudRate, Parity, 8, StopBits) { ReadTimeout = ReadTimeout, WriteTimeout = ReadTimeout };
+        _port = new SerialPort(port, BaudRate, Parity, 8, StopBits) { ReadTimeout = Timeout, WriteTimeout = Timeout };
         _port.Open();
         _port.DiscardInBuffer();
     }

@@ -32,9 +32,16 @@ app.Use(async (context, next) =>
     await next();
 });
 
-var sensors = () => state.PvBlocks.SelectMany(b => b.MeasurementDevices).SelectMany(d => d.Sensors);
+var devices = () => state.PvBlocks.SelectMany(b => b.MeasurementDevices);
+var sensors = () => devices().SelectMany(d => d.Sensors);
 Block? BlockByGuid(Guid guid) => state.PvBlocks.FirstOrDefault(b => b.UniqueIdentifier == guid);
 IResult Found<T>(T? item) => item == null ? Results.NotFound() : Results.Ok(item);
+IResult ChangeSensor(int id, Action<Sensor> change)
+{
+    var sensor = sensors().FirstOrDefault(s => s.Id == id);
+    if (sensor != null) change(sensor);
+    return Found(sensor);
+}
 
 app.MapGet("/api/Status", () => Results.Ok(new { online = true }));
 app.MapGet("/api/Site", () => state.Site);
@@ -43,20 +50,10 @@ app.MapPost("/api/Scheduler", ([FromBody] bool running) => state.SchedulerRunnin
 
 app.MapGet("/api/Sensors", () => sensors());
 app.MapGet("/api/Sensors/{id:int}", (int id) => Found(sensors().FirstOrDefault(s => s.Id == id)));
-app.MapPost("/api/Sensors/{id:int}/enabled", (int id, [FromBody] bool enabled) =>
-{
-    var sensor = sensors().FirstOrDefault(s => s.Id == id);
-    if (sensor != null) sensor.Enabled = enabled;
-    return Found(sensor);
-});
-app.MapPost("/api/Sensors/{id:int}/description", (int id, [FromBody] string description) =>
-{
-    var sensor = sensors().FirstOrDefault(s => s.Id == id);
-    if (sensor != null) sensor.Description = description;
-    return Found(sensor);
-});
+app.MapPost("/api/Sensors/{id:int}/enabled", (int id, [FromBody] bool enabled) => ChangeSensor(id, s => s.Enabled = enabled));
+app.MapPost("/api/Sensors/{id:int}/description", (int id, [FromBody] string description) => ChangeSensor(id, s => s.Description = description));
 app.MapDelete("/api/Sensors/{id:int}", (int id) =>
-    state.PvBlocks.SelectMany(b => b.MeasurementDevices).Sum(d => d.Sensors.RemoveAll(s => s.Id == id)) > 0 ? Results.NoContent() : Results.NotFound());
+    devices().Sum(d => d.Sensors.RemoveAll(s => s.Id == id)) > 0 ? Results.NoContent() : Results.NotFound());
 
 app.MapGet("/api/PvDevices", () => state.PvDevices);
 app.MapGet("/api/PvDevices/{id:int}", (int id) => Found(state.PvDevices.FirstOrDefault(d => d.Id == id)));
