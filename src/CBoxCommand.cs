@@ -116,7 +116,7 @@ public sealed class CBoxCommand : AsyncCommand<CBoxCommand.Settings>
         {
             if (!File.Exists(settings.Filename))
             {
-                AnsiConsole.MarkupLine("[red]The file <" + settings.Filename + "> does not exist[/]");
+                AnsiConsole.MarkupLine("[red]The file <" + settings.Filename.Replace("[", "[[").Replace("]", "]]") + "> does not exist[/]");
             }
             else
             {

@@ -92,7 +92,7 @@ public sealed class GetPvblocksCommand : AsyncCommand<GetPvblocksCommand.Setting
                     // Square brackets are doubled so Spectre markup treats them as literal text. A
                     // null value shows a grey "null" placeholder.
                     var label = pvblockitem.Label?.ToString()?.Replace("[", "[[").Replace("]", "]]");
-                    var model = pvblockitem.Model?.ToString()?.Replace("[", "[[");
+                    var model = pvblockitem.Model?.ToString()?.Replace("[", "[[").Replace("]", "]]");
                     var type = pvblockitem.Type?.ToString();
                     var guid = pvblockitem.UniqueIdentifier.ToString();
 
@@ -161,7 +161,7 @@ public sealed class GetPvblocksCommand : AsyncCommand<GetPvblocksCommand.Setting
                 foreach (var pvblockitem in pvblocks)
                 {
                     var label = pvblockitem.Label?.ToString()?.Replace("[", "[[").Replace("]", "]]");
-                    var model = pvblockitem.Model?.ToString()?.Replace("[", "[[");
+                    var model = pvblockitem.Model?.ToString()?.Replace("[", "[[").Replace("]", "]]");
                     var type = pvblockitem.Type?.ToString();
                     var guid = pvblockitem.UniqueIdentifier.ToString();
                     table.AddRow(

@@ -88,13 +88,13 @@ public sealed class GetPvdevicesCommand : AsyncCommand<GetPvdevicesCommand.Setti
 
                     foreach (var item in pvdevices)
                     {
-                        // Spectre markup treats "[" as the start of a style tag, so it is doubled
+                        // Spectre markup treats "[" and "]" as tag delimiters, so they are doubled
                         // to print literally; a field that is null becomes a grey "null" cell.
-                        string? name = item.Name?.ToString()?.Replace("[", "[[");
-                        string? serial = item.Serial?.ToString()?.Replace("[", "[[");
-                        string? manufacturer = item.Manufacturer?.ToString()?.Replace("[", "[[");
-                        string? code = item.ManufacturerCode?.ToString()?.Replace("[", "[[");
-                        string? material = item.Material?.ToString()?.Replace("[", "[[");
+                        string? name = item.Name?.ToString()?.Replace("[", "[[").Replace("]", "]]");
+                        string? serial = item.Serial?.ToString()?.Replace("[", "[[").Replace("]", "]]");
+                        string? manufacturer = item.Manufacturer?.ToString()?.Replace("[", "[[").Replace("]", "]]");
+                        string? code = item.ManufacturerCode?.ToString()?.Replace("[", "[[").Replace("]", "]]");
+                        string? material = item.Material?.ToString()?.Replace("[", "[[").Replace("]", "]]");
 
                         var strings = item.StringCount?.ToString()?.Replace("[", "[[");
                         var cells = item.CellCount?.ToString()?.Replace("[", "[[");

@@ -37,9 +37,7 @@ public sealed class GetSiteCommand : AsyncCommand<GetSiteCommand.Settings>
         }
 
         var site = await _pvblocksManager.GetSite();
-        // The name is placed into markup without escaping, so brackets in a site name are read as
-        // markup tags.
-        AnsiConsole.MarkupLine($"[green]Sitename is {site.Name}[/]");
+        AnsiConsole.MarkupLine($"[green]Sitename is {site.Name?.Replace("[", "[[").Replace("]", "]]")}[/]");
 
         await Task.CompletedTask;
 

@@ -143,7 +143,7 @@ public sealed class SystemFixCommand : AsyncCommand<SystemFixCommand.Settings>
             count++;
             AnsiConsole.Markup($"[grey]{count}[/]:");
 
-            AnsiConsole.Markup($" Sensor ID [green]{sensor.Id}[/] {sensor.Name} ");
+            AnsiConsole.Markup($" Sensor ID [green]{sensor.Id}[/] {sensor.Name.Replace("[", "[[").Replace("]", "]]")} ");
             // Matching is by name alone, so a sensor passes whenever its name appears anywhere in
             // the list, however many share it.
             if (nameList.Contains(sensor.Name))

@@ -53,7 +53,7 @@ public sealed class UpgradeCommand : AsyncCommand<UpgradeCommand.Settings>
 
         if (!File.Exists(settings.Filename))
         {
-            AnsiConsole.MarkupLine("[red]The file <" + settings.Filename + "> does not exist[/]");
+            AnsiConsole.MarkupLine("[red]The file <" + settings.Filename?.Replace("[", "[[").Replace("]", "]]") + "> does not exist[/]");
             return 1;
         }
 

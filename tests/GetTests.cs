@@ -76,10 +76,12 @@ public class GetTests
     [Fact]
     public void PvdevicesAreListedInEachFormat()
     {
-        using var system = new StandIn();
-        Assert.Matches(@"│ 8\s+│ Panel A\s+│ SN-001\s+│ SW-250\s+│ Solar Works\s+│ mono-Si\s+│ 1.6235\s+│ 1\s+│ 60\s+│ -0.0045\s+│ 0.0005\s+│ -0.003", Cli.Run("get", "pvdevices").Output);
+        using var system = new StandIn(state => state.Replace("\"name\": \"Meteo\"", "\"name\": \"Meteo [1]\""));
+        var table = Cli.Run("get", "pvdevices").Output;
+        Assert.Matches(@"│ 8\s+│ Panel A\s+│ SN-001\s+│ SW-250\s+│ Solar Works\s+│ mono-Si\s+│ 1.6235\s+│ 1\s+│ 60\s+│ -0.0045\s+│ 0.0005\s+│ -0.003", table);
+        Assert.Matches(@"│ 9\s+│ Meteo \[1\]\s+│ MET-1", table);
         Assert.Contains("\"Serial\": \"MET-1\"", Cli.Run("get", "-f", "json", "pvdevices").Output);
-        Assert.Contains("9,Meteo,MET-1", Cli.Run("get", "-f", "csv", "pvdevices").Output);
+        Assert.Contains("9,Meteo [1],MET-1", Cli.Run("get", "-f", "csv", "pvdevices").Output);
     }
 
     [Fact]

@@ -22,13 +22,18 @@ public sealed class StandIn : IDisposable
     private readonly StringBuilder _log = new();
     private readonly Process _process;
 
-    public StandIn(params string[] options)
+    public StandIn(params string[] options) : this(state => state, options)
+    {
+    }
+
+    /// <summary>With the sample state changed by edit before the stand-in loads it.</summary>
+    public StandIn(Func<string, string> edit, params string[] options)
     {
         var state = Path.Combine(Folder, "state.json");
         // The InfluxDB settings point at this stand-in, and a measurement at midnight today falls
         // in the window of an automatic download.
-        File.WriteAllText(state, File.ReadAllText("sample-state.json").Replace("\"port\": 5000", $"\"port\": {Port}")
-            .Replace("\"measurements\": [", $"\"measurements\": [ {{ \"pvDeviceId\": 8, \"timestamp\": \"{DateTime.Today:s}\", \"values\": {{ \"isc\": 1.5 }} }},"));
+        File.WriteAllText(state, edit(File.ReadAllText("sample-state.json").Replace("\"port\": 5000", $"\"port\": {Port}")
+            .Replace("\"measurements\": [", $"\"measurements\": [ {{ \"pvDeviceId\": 8, \"timestamp\": \"{DateTime.Today:s}\", \"values\": {{ \"isc\": 1.5 }} }},")));
         _process = Child.Start(_log, "dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "PvBlocksSystem.dll"), "--state", state, "--urls", $"http://{Host}" }.Concat(options).ToArray());
         Child.WaitFor(() => Log.Contains("listening on"));
         Environment.SetEnvironmentVariable("HOME", Folder);
