@@ -42,6 +42,11 @@ public sealed class SchedulerCommand : AsyncCommand<SchedulerCommand.Settings>
 
     public override async Task<int> ExecuteAsync(CommandContext context, Settings settings)
     {
+        if (!string.IsNullOrEmpty(settings.Hostname))
+        {
+            _httpService.Client = settings.Hostname;
+        }
+
         bool done = false;
 
         // Status is nullable, so only an explicit true runs the query.

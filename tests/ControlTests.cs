@@ -13,6 +13,9 @@ public class ControlTests
         Cli.Run("scheduler", "--start");
         Assert.Contains("Scheduler is active and running", Cli.Run("scheduler", "--status").Output);
         Assert.Contains("Nothing has been done", Cli.Run("scheduler").Output);
+
+        Cli.Run("config", "--host", $"127.0.0.1:{StandIn.FreePort()}");
+        Assert.Contains("Scheduler is active and running", Cli.Run("scheduler", "--host", system.Host, "--status").Output);
     }
 
     [Fact]
