@@ -189,7 +189,7 @@ public sealed class ControlCommand : AsyncCommand<ControlCommand.Settings>
         string json = "{";
         foreach (var item in pairs)
         {
-            var keyvalue = item.Split(':');
+            var keyvalue = item.Split(':', 2);
             json += "\"" + keyvalue[0] + "\":" + keyvalue[1] + ",";
         }
         // Drops the trailing comma left by the loop before closing the object.
