@@ -207,8 +207,13 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
 
         if (settings.PvDeviceId > 0)
         {
-            // An unknown ID adds null to the list.
-            pvDevices.Add(availablePvDevices.FirstOrDefault(p => p.Id == settings.PvDeviceId));
+            var pvDevice = availablePvDevices.FirstOrDefault(p => p.Id == settings.PvDeviceId);
+            if (pvDevice == null)
+            {
+                AnsiConsole.WriteLine($"The pvdevice with ID: {settings.PvDeviceId}, does not exist");
+                return 1;
+            }
+            pvDevices.Add(pvDevice);
         }
         if (settings.Meteo)
         {
@@ -230,6 +235,9 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
         // The console encoding is switched to UTF-8 while the spinner runs and restored
         // afterwards, including around each error message.
         var oldEncoding = Console.OutputEncoding;
+        // The start of the first window that failed to download for a device, so the next round
+        // fetches from there.
+        var missedFrom = new Dictionary<int, DateTime>();
 
         do
         {
@@ -261,7 +269,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 }
 
                 Console.OutputEncoding = Encoding.UTF8;
-                var result = "";
+                string? result = "";
                 if (settings.Auto == true)
                 {
                     await AnsiConsole.Status().Spinner(Spinner.Known.Aesthetic)
@@ -270,13 +278,14 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                             {
                                 try
                                 {
-                                    // On a failed request, result keeps its previous value, which
-                                    // is empty only on the first attempt.
-                                    result = await _pvblocksManager.GetCalibratedMeasurementsCsv(dtstart, dtstop,
+                                    result = await _pvblocksManager.GetCalibratedMeasurementsCsv(missedFrom.GetValueOrDefault(pvDevice.Id, dtstart), dtstop,
                                         false, pvDevice.Id);
+                                    missedFrom.Remove(pvDevice.Id);
                                 }
                                 catch (Exception ex)
                                 {
+                                    missedFrom.TryAdd(pvDevice.Id, dtstart);
+                                    result = null;
                                     Console.OutputEncoding = oldEncoding;
                                     AnsiConsole.MarkupLine($"Error in connection [red]{ex.Message}[/].");
                                     Console.OutputEncoding = Encoding.UTF8;
@@ -298,6 +307,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                                 }
                                 catch (Exception ex)
                                 {
+                                    result = null;
                                     Console.OutputEncoding = oldEncoding;
                                     AnsiConsole.MarkupLine($"Error in connection [red]{ex.Message}[/].");
                                     Console.OutputEncoding = Encoding.UTF8;
@@ -306,6 +316,13 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 }
 
                 Console.OutputEncoding = oldEncoding;
+
+                // A failed download writes nothing, so no file is overwritten or started without
+                // its header.
+                if (result == null)
+                {
+                    continue;
+                }
 
                 // Lines are normalised to \n before splitting, so both line-ending styles are
                 // handled the same way.
@@ -343,6 +360,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                         Console.OutputEncoding = oldEncoding;
                         AnsiConsole.MarkupLine($"Error in filewrite [red]{ex.Message}[/].");
                         Console.OutputEncoding = Encoding.UTF8;
+                        continue;
                     }
                 }
                 else
@@ -362,10 +380,11 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                         Console.OutputEncoding = oldEncoding;
                         AnsiConsole.MarkupLine($"Error in filewrite [red]{ex.Message}[/].");
                         Console.OutputEncoding = Encoding.UTF8;
+                        continue;
                     }
                 }
 
-                AnsiConsole.MarkupLine($"File [green]{filename}[/] written.");
+                AnsiConsole.MarkupLine($"File [green]{filename.Replace("[", "[[").Replace("]", "]]")}[/] written.");
             }
 
             if (settings.Auto == true)
@@ -403,7 +422,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
     /// </summary>
     private void ExportToInfluxDb(PvDevice pvDevice, string csvResult)
     {
-        var client = InfluxDBClientFactory.Create(
+        using var client = InfluxDBClientFactory.Create(
             $"{(_influxData.UseSsl ? "https://" : "http://")}{_influxData!.Host}:{_influxData!.Port}",
             _influxData.Token.ToCharArray());
         // The text was rebuilt with AppendLine, so Environment.NewLine matches its line ends. The
@@ -421,14 +440,19 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 var record = $"pvblocksmeasurement,pvdeviceId={pvDevice.Id}{ConvertPvDeviceToInfluxTags(pvDevice)} ";
                 for (var i = 1; i < split.Length; i++)
                 {
-                    if (double.TryParse(split[i], out var value))
+                    if (double.TryParse(split[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                     {
-                        record += $"{header[i].Replace(' ', '_')}={value},";
+                        record += $"{header[i].Replace(' ', '_')}={value.ToString(CultureInfo.InvariantCulture)},";
                     }
                 }
 
-                // Drops the trailing comma. If no field parsed, this removes the space after the
-                // tags.
+                // A row without any numeric value has no field, which line protocol needs.
+                if (record.EndsWith(' '))
+                {
+                    continue;
+                }
+
+                // Drops the trailing comma.
                 record = record.Remove(record.Length - 1);
                 record += $" {ts.ToUnixTime()}";
                 records.Add(record);
@@ -443,8 +467,6 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 writeApi.WriteRecord(record, WritePrecision.S, _influxData.Bucket, _influxData.Organisation);
             }
         }
-
-        client.Dispose();
     }
 
     /// <summary>
@@ -484,32 +506,32 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
 
             if (pvDevice.Alpha != null)
             {
-                returnString += $",a={pvDevice.Alpha}";
+                returnString += FormattableString.Invariant($",a={pvDevice.Alpha}");
             }
 
             if (pvDevice.Beta != null)
             {
-                returnString += $",b={pvDevice.Beta}";
+                returnString += FormattableString.Invariant($",b={pvDevice.Beta}");
             }
 
             if (pvDevice.TemperatureCoefficient != null)
             {
-                returnString += $",tc={pvDevice.TemperatureCoefficient}";
+                returnString += FormattableString.Invariant($",tc={pvDevice.TemperatureCoefficient}");
             }
 
             if (pvDevice.Isc != null)
             {
-                returnString += $",isc={pvDevice.Isc}";
+                returnString += FormattableString.Invariant($",isc={pvDevice.Isc}");
             }
 
             if (pvDevice.Voc != null)
             {
-                returnString += $",voc={pvDevice.Voc}";
+                returnString += FormattableString.Invariant($",voc={pvDevice.Voc}");
             }
 
             if (pvDevice.Power != null)
             {
-                returnString += $",pmax={pvDevice.Power}";
+                returnString += FormattableString.Invariant($",pmax={pvDevice.Power}");
             }
 
             if (pvDevice.StringCount != null)
@@ -522,8 +544,7 @@ public sealed class DownloadCommand : AsyncCommand<DownloadCommand.Settings>
                 returnString += $",cells={pvDevice.CellCount}";
             }
 
-            // Numeric values formatted with the current culture may contain spaces. This pass
-            // replaces them.
+            // Any space left in the tags is replaced as well.
             returnString = returnString.Replace(' ', '_');
         }
         catch (Exception)

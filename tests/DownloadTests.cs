@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Xunit;
 
@@ -51,6 +52,7 @@ public class DownloadTests
         Assert.Contains("Duration should have the format", Refused("download", "-a", "-b", "20220201", "--duration", "3w"));
         Assert.Contains("Choose at least --meteo, --alldevices of give a pvdeviceid", Refused("download", "-b", "20220201", "-e", "20220209"));
         Assert.Contains("InfluxDb cannot be used in auto mode", Refused("download", "-a", "--auto", "--influxdb"));
+        Assert.Equal((1, "The pvdevice with ID: 99, does not exist\n"), Cli.Run("download", "--pvdeviceid", "99", "-b", "20220201", "-e", "20220209"));
     }
 
     [Fact]
@@ -73,17 +75,52 @@ public class DownloadTests
     }
 
     [Fact]
+    public void FailedDownloadWritesNoFile()
+    {
+        // A measurement without values makes every download of panel A fail on the stand-in.
+        using var system = new StandIn(state => state.Replace("\"measurements\": [", "\"measurements\": [ { \"pvDeviceId\": 8, \"values\": null },"));
+        var file = Path.Combine(system.Folder, "20220201-20220209-Panel A-PVDEV8.csv");
+        File.WriteAllText(file, "kept");
+        var output = Cli.Run("download", "--alldevices", "-b", "20220201", "-e", "20220209", "-d", system.Folder).Output;
+        Assert.Contains("Error in connection", output);
+        Assert.DoesNotContain("PVDEV8.csv written", output);
+        Assert.Equal("kept", File.ReadAllText(file));
+
+        var log = new StringBuilder();
+        using var client = Child.Start(log, "dotnet", Cli.Program, "download", "-a", "--auto", "-d", system.Folder);
+        try
+        {
+            Child.WaitFor(() => log.ToString().Contains("Next download in"));
+            Assert.False(File.Exists(Path.Combine(system.Folder, $"{DateTime.Today:yyyyMMdd}-Panel A-PVDEV8.csv")));
+        }
+        finally
+        {
+            client.Kill(true);
+        }
+    }
+
+    [Fact]
     public void InfluxDbReceivesOneRecordPerRow()
     {
         using var system = new StandIn();
-        Assert.Equal(0, Cli.Run("download", "--pvdeviceid", "8", "-b", "20220201", "-e", "20220209", "--influxdb", "-d", system.Folder).Code);
+        // A decimal comma in the user's culture changes neither the values nor the tags.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0, Cli.Run("download", "--pvdeviceid", "8", "-b", "20220201", "-e", "20220209", "--influxdb", "-d", system.Folder).Code);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         Assert.Equal(PanelRows, File.ReadAllText(Path.Combine(system.Folder, "20220201-20220209-Panel A-PVDEV8.csv")));
         // The rows' local times in Unix seconds.
         long Unix(int day, int hour) => new DateTimeOffset(new DateTime(2022, 2, day, hour, 0, 0)).ToUnixTimeSeconds();
         Child.WaitFor(() => system.Log.Contains($" {Unix(5, 12)}"));
         var records = system.Log.Split('\n').Where(l => l.StartsWith("influx field/pvblocks: ")).ToList();
         Assert.Equal(2, records.Count);
-        Assert.StartsWith("influx field/pvblocks: pvblocksmeasurement,pvdeviceId=8,label=Panel_A,sn=SN-001,mpn=SW-250,manufacturer=Solar_Works,mat=mono-Si,", records[0]);
-        Assert.EndsWith($" isc=8.1,voc=37.2,p_max=231.5 {Unix(1, 10)}", records[0]);
+        Assert.Equal("influx field/pvblocks: pvblocksmeasurement,pvdeviceId=8,label=Panel_A,sn=SN-001,mpn=SW-250,manufacturer=Solar_Works,mat=mono-Si,"
+            + $"a=0.0005,b=-0.003,tc=-0.0045,isc=8.9,voc=37.8,pmax=250,strings=1,cells=60 isc=8.1,voc=37.2,p_max=231.5 {Unix(1, 10)}", records[0]);
     }
 }
